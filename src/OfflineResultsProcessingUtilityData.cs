@@ -1,0 +1,7 @@
+namespace ResultProcessingToolData
+{
+    public sealed class ORPUFeatureToggle
+    {
+        public static bool ShowWarningForFeatureToggle = false;
+    }
+}
