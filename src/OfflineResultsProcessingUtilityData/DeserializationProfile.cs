@@ -556,7 +556,8 @@ namespace ResultProcessingToolData
                     // Result Log doesn't get a real close because we use it later, but we do need to 
                     // release this COM reference
                     log.Close();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(log);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(log))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(log);
                     log = null;
                 }
             }
@@ -1284,7 +1285,7 @@ namespace ResultProcessingToolData
            
             Parallel.ForEach(mUnprocessedFiles, unprocessedFile =>
             {
-                if (unprocessedFile.ProcessingState == ProcessingState.Unknown)
+                if (unprocessedFile.ProcessingState == ProcessingState.ResultFileNotReady)
                 {
                     // Even though we process the files into queue status in order, we parallelize because we can only process
                     // a limited number of sucessfully - therfore a problem child should not block subsequent files from being ready

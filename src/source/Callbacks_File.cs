@@ -51,7 +51,7 @@ namespace ResultProcessingToolData
             }
             finally
             {
-                if (propertyObjectFile != null)
+                if (propertyObjectFile != null && Marshal.IsComObject(propertyObjectFile))
                     Marshal.ReleaseComObject(propertyObjectFile);
             }
         }

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.Utility;
+using Thread = System.Threading.Thread;
 
 namespace ResultProcessingToolData
 {
@@ -116,7 +117,8 @@ namespace ResultProcessingToolData
                 if (resultLog != null)
                 {
                     resultLog.Close();
-                    Marshal.ReleaseComObject(resultLog);
+                    if (Marshal.IsComObject(resultLog))
+                        Marshal.ReleaseComObject(resultLog);
                     resultLog = null;
 
                 }
@@ -126,6 +128,9 @@ namespace ResultProcessingToolData
 
 
         internal DeserializationProfile Parent { get; set; }
+        public string ParentProfileName { get { return Parent.Name; } }
+        public string ParentProfileInboxDirectory { get { return Parent.InboxDirectory; } }
+        public string ParentProfileOutboxDirectory { get { return Parent.OutboxDirectory; } }
 
         public void MoveToInbox(
             DeserializationProfile profile)

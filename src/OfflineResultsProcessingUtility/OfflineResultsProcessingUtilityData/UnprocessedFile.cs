@@ -32,6 +32,9 @@ namespace ResultProcessingToolData
 
         public int Index { get; private set; }
         internal DeserializationProfile Parent { get; set; }
+        public string ParentProfileName { get { return Parent.Name; } }
+        public string ParentProfileInboxDirectory { get { return Parent.InboxDirectory; } }
+        public string ParentProfileOutboxDirectory { get { return Parent.OutboxDirectory; } }
 
         public string FilePath { get; set; }
 

@@ -778,6 +778,49 @@ namespace ResultProcessingToolData
             }
         }
 
+        private void InnerPlayback()
+        {
+            try
+            {
+                mResultLog.Open(mPath);
+                lock (typeof(SerializedResultsProcessor))
+                {
+                    if (application == null)
+                        application = new ApplicationMgr();
+                }
+                application.UIMessageEvent += app_UIMessageEvent;
+                application.BreakOnRunTimeError += application_BreakOnRunTimeError;
+                try
+                {
+                    ReadFile();
+                    // Every report message of this playback is posted before this one.
+                    mResultProcessingCompleteEventCode = (int)UIMessageCodes.UIMsg_UserMessageBase + 1;
+                    mEngine.PostUIMessageEx(null, null, (UIMessageCodes)mResultProcessingCompleteEventCode, mInstanceId, string.Empty, null, false);
+                    while (!mReceivedAllUIMessages)
+                    {
+                        CheckForTermination();
+                        System.Threading.Thread.Sleep(10);
+                    }
+                }
+                finally
+                {
+                    lock (this)
+                        mReportLocations.AddRange(mReportLocationsSet);
+                    application.UIMessageEvent -= app_UIMessageEvent;
+                    application.BreakOnRunTimeError -= application_BreakOnRunTimeError;
+                }
+            }
+            catch (Exception ex)
+            {
+                Exception = ex;
+            }
+            finally
+            {
+                Finished = true;
+                ReportProgress(DeserializationProgressType.Complete, null);
+            }
+        }
+
         void application_BreakOnRunTimeError(Execution exec, Thread initiatingThread, ref bool showDialog, ref bool BreakExecution)
         {
             if (IsExecutionLaunchedByThisInstance(exec.Id))
@@ -1880,7 +1923,8 @@ namespace ResultProcessingToolData
                 // will dispose of the corresponding COM object when no other references exist...  There are memory
                 // implications to this no matter what, so garbage collection or explicit disposal is wise...
                 mEngine = null;
-                Marshal.ReleaseComObject(mResultLog);
+                if (Marshal.IsComObject(mResultLog))
+                    Marshal.ReleaseComObject(mResultLog);
                 mResultLog = null;
                 mSyncManager = null;
                 mProcessModelClient = null;
