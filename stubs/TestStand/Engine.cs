@@ -108,7 +108,7 @@ namespace NationalInstruments.TestStand.Interop.API
                     {
                         sStrings = new Dictionary<string, string>();
                         string category = string.Empty;
-                        string folder = Path.GetDirectoryName(typeof(EngineState).Assembly.Location);
+                        string folder = AppDomain.CurrentDomain.BaseDirectory;
                         foreach (string file in Directory.GetFiles(folder, "*.ini"))
                             foreach (string line in File.ReadAllLines(file))
                             {

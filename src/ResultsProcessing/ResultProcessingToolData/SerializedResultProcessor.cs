@@ -1646,7 +1646,7 @@ namespace ResultProcessingToolData
             int fileRecordMissingOrder = Int32.MaxValue;
             if (fileRecord != null)
             {
-                if (fileRecord.ThreadRecord.IsBatch || (fileRecord.ThreadRecord.IsParallel && fileRecord.ResultLogRecordType == ResultLogRecordTypes.ResultLogRecordType_End))
+                if (fileRecord.ThreadRecord.IsBatch || fileRecord.ResultLogRecordType == ResultLogRecordTypes.ResultLogRecordType_End)
                 {
                     fileRecordMissingOrder = ThreadRecord.GetMissingRecordOrder(fileRecord.ResultLogRecordType, fileRecord.ThreadRecord.IsController);
                 }
