@@ -106,9 +106,12 @@ namespace ResultProcessingToolData.Tests
 
         public void Dispose()
         {
-            Profiles.ShutdownProcessing();
-            Profiles.WaitForCompletion(60);
-            Profiles.Dispose();
+            if (Profiles.Profiles != null)
+            {
+                Profiles.ShutdownProcessing();
+                Profiles.WaitForCompletion(60);
+                Profiles.Dispose();
+            }
             Form.Dispose();
         }
     }

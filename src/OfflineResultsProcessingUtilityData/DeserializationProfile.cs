@@ -291,6 +291,13 @@ namespace ResultProcessingToolData
                 if (unprocessedFile.ProcessingState != ProcessingState.Processing)
                     unprocessedFile.ProcessingState = ProcessingState.Closing;
 
+                // Its progress is no longer followed, so it stops counting as a file being initialized
+                if (unprocessedFile.IsInitializing)
+                {
+                    unprocessedFile.IsInitializing = false;
+                    ProfileCollection.DecrementNumberOfFilesInitializing();
+                }
+
                 // Don't forget to cancel any file that is processing
                 if (unprocessedFile.SerializedResultsProcessor != null)
                     unprocessedFile.SerializedResultsProcessor.Terminate();

@@ -80,8 +80,10 @@ namespace NationalInstruments.TestStand.Interop.API
     // What the real engine holds once per process: every EngineClass shares it.
     internal static class EngineState
     {
-        internal static readonly string TestStandDir = Environment.GetEnvironmentVariable("TESTSTAND_DIR")
-            ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestStand");
+        internal static string TestStandDir
+        {
+            get { return Environment.GetEnvironmentVariable("TESTSTAND_DIR") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestStand"); }
+        }
         internal static readonly Stopwatch SinceStart = Stopwatch.StartNew();
         internal static readonly double StartIn1970 = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
         internal static readonly Dictionary<InternalOptions, object> Options = new Dictionary<InternalOptions, object>();
@@ -259,13 +261,6 @@ namespace NationalInstruments.TestStand.Interop.API
                     EngineState.SequenceFiles.Remove(sequenceFile.Path);
                 return true;
             }
-        }
-
-        // True while a sequence file is loaded in the engine.
-        public bool IsSequenceFileLoaded(string path)
-        {
-            lock (EngineState.SequenceFiles)
-                return EngineState.SequenceFiles.ContainsKey(path);
         }
 
         public PropertyObjectFile ReadPropertyObjectFile(string path, out bool isXMLSequenceFile)
