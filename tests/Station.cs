@@ -153,3 +153,30 @@ namespace ResultProcessingToolData.Tests
             Header() + Begin + string.Concat(serialNumbers.Select(serial => UutStart(serial) + UutEnd(serial))) + End + "</ResultLog>";
     }
 }
+
+namespace ResultProcessingToolData.Tests
+{
+    using System.Collections.Generic;
+
+    // Answers the next modal dialog on this thread: does what the user would, then clicks a button.
+    static class Dialogs
+    {
+        public static void Answer(string button, Action<Form> fill = null)
+        {
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += (sender, args) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
+                if (dialog == null)
+                    return;
+                timer.Dispose();
+                fill?.Invoke(dialog);
+                Controls<Button>(dialog).First(candidate => candidate.Text.Replace("&", "") == button).PerformClick();
+            };
+            timer.Start();
+        }
+
+        public static IEnumerable<T> Controls<T>(Control parent) where T : Control =>
+            parent.Controls.Cast<Control>().SelectMany(child => Controls<T>(child).Prepend(child as T)).Where(control => control != null);
+    }
+}

@@ -214,7 +214,11 @@ namespace ResultProcessingToolData
                 }
                 else if (record.ResultLogRecordType == ResultLogRecordTypes.ResultLogRecordType_PreBatch)
                 {
-                    if (currentPreBatchRecordInfo == null)
+                    if (!record.ContinueTesting && currentPreBatchRecordInfo == null)
+                    {
+                        record.Matched = true; // Ends testing: nothing follows to match it
+                    }
+                    else if (currentPreBatchRecordInfo == null)
                     {
                         currentPreBatchRecordInfo = record;
                     }
@@ -258,7 +262,11 @@ namespace ResultProcessingToolData
                 }
                 else if (record.ResultLogRecordType == ResultLogRecordTypes.ResultLogRecordType_PreUUT)
                 {
-                    if (currentPreUUTRecordInfo == null)
+                    if (!record.ContinueTesting && currentPreUUTRecordInfo == null)
+                    {
+                        record.Matched = true; // Ends testing: nothing follows to match it
+                    }
+                    else if (currentPreUUTRecordInfo == null)
                     {
                         currentPreUUTRecordInfo = record;
                     }
