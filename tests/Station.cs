@@ -158,23 +158,34 @@ namespace ResultProcessingToolData.Tests
 {
     using System.Collections.Generic;
 
-    // Answers the next modal dialog on this thread: does what the user would, then clicks a button.
+    // Answers the next modal dialogs on this thread, in turn: does what the user would, then clicks a button.
     static class Dialogs
     {
-        public static void Answer(string button, Action<Form> fill = null)
+        public static void Answer(string button, Action<Form> fill = null) => Answer((button, fill));
+
+        public static void Answer(params (string Button, Action<Form> Fill)[] answers)
         {
+            Queue<(string Button, Action<Form> Fill)> pending = new Queue<(string Button, Action<Form> Fill)>(answers);
             Timer timer = new Timer { Interval = 50 };
             timer.Tick += (sender, args) =>
             {
-                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
+                Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal && Buttons(form, pending.Peek().Button).Any());
                 if (dialog == null)
                     return;
-                timer.Dispose();
+                (string button, Action<Form> fill) = pending.Dequeue();
+                if (pending.Count == 0)
+                    timer.Stop();
                 fill?.Invoke(dialog);
-                Controls<Button>(dialog).First(candidate => candidate.Text.Replace("&", "") == button).PerformClick();
+                Buttons(dialog, button).First().PerformClick();
             };
             timer.Start();
         }
+
+        static IEnumerable<Button> Buttons(Form dialog, string text) => Controls<Button>(dialog).Where(button => button.Text.Replace("&", "") == text);
+
+        // The text a message box shows (Mono's message box draws it from this field).
+        public static string Text(Form messageBox) =>
+            (string)messageBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(messageBox);
 
         public static IEnumerable<T> Controls<T>(Control parent) where T : Control =>
             parent.Controls.Cast<Control>().SelectMany(child => Controls<T>(child).Prepend(child as T)).Where(control => control != null);
