@@ -113,7 +113,7 @@ namespace ResultProcessingToolData.Tests
             {
                 string open = station.Drop("Open.tsr", Sequential("SN-1"));
                 station.Drop("Empty.tsr", string.Empty);
-                IntPtr handle = Win32Wrap.CreateFileW_Long(open, Win32.FileAccess.GENERIC_WRITE, 0, IntPtr.Zero,
+                IntPtr handle = Win32Wrap.CreateFileW_Long(open, Win32.FileAccess.GenericWrite, 0, IntPtr.Zero,
                     Win32.CreationDisposition.OPEN_EXISTING, Win32.FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
                 station.Profile.InspectInbox();
                 Assert.Equal(ProcessingState.ResultFileNotReady, station.Unprocessed("Open.tsr").ProcessingState);
@@ -123,6 +123,40 @@ namespace ResultProcessingToolData.Tests
                 station.Profile.InspectInbox();
                 Assert.Equal(ProcessingState.Queued, station.Unprocessed("Open.tsr").ProcessingState);
                 Assert.Equal(ProcessingState.ResultFileNotReady, station.Unprocessed("Empty.tsr").ProcessingState);
+            }
+        }
+
+        [Fact]
+        public void FilesStartOnlyWithinTheConcurrencyAndPriorityLimits()
+        {
+            using (Station station = new Station())
+            {
+                foreach (string name in new[] { "A.tsr", "B.tsr" })
+                    station.Drop(name, Sequential("SN-1"));
+                station.Profiles.MaximumConcurrency = 1;
+                station.Profile.InspectInbox();
+                Assert.Single(station.Profile.UnprocessedFiles.Where(file => file.ProcessingState == ProcessingState.Processing));
+                station.WaitForPlaybacks();
+                station.WaitForPlaybacks();
+                Assert.Empty(station.Profile.UnprocessedFiles);
+
+                station.Profiles.MaximumConcurrency = 2;
+                foreach (string name in new[] { "C.tsr", "D.tsr" })
+                    station.Drop(name, Sequential("SN-1"));
+                station.Engine.SetInternalOption(InternalOptions.offline_processing_priority, 201);
+                try
+                {
+                    station.Profile.InspectInbox();
+                    Assert.Equal(new[] { ProcessingState.Queued, ProcessingState.Processing },
+                        station.Profile.UnprocessedFiles.Select(file => file.ProcessingState).OrderBy(state => state).ToArray());
+                }
+                finally
+                {
+                    station.Engine.SetInternalOption(InternalOptions.offline_processing_priority, 0);
+                }
+                station.WaitForPlaybacks();
+                station.WaitForPlaybacks();
+                Assert.Equal(4, station.Profile.ProcessedFiles.Count);
             }
         }
 

@@ -11,12 +11,7 @@ namespace NationalInstruments.TestStand.Utility.Win32
     [Flags]
     public enum FileAttributes
     {
-        ReadOnly = 1,
-        Hidden = 2,
-        System = 4,
-        Directory = 16,
-        Archive = 32,
-        Normal = 128
+        ReadOnly = 1
     }
 }
 
@@ -96,17 +91,14 @@ public static class Win32
     {
         GenericRead = 0x80000000,
         GENERIC_READ = GenericRead,
-        GenericWrite = 0x40000000,
-        GENERIC_WRITE = GenericWrite
+        GenericWrite = 0x40000000
     }
 
     [Flags]
     public enum FileShare : uint
     {
         FILE_SHARE_READ = 1,
-        Read = FILE_SHARE_READ,
-        FILE_SHARE_WRITE = 2,
-        Write = FILE_SHARE_WRITE
+        FILE_SHARE_WRITE = 2
     }
 
     public enum CreationDisposition : uint
