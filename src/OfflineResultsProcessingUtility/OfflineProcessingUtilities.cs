@@ -228,7 +228,7 @@ namespace ResultProcessingToolData
             }
             catch (Exception)
             {
-                if (!processedOrInfoFileExists)
+                if (processedOrInfoFileExists)
                 {
                     try
                     {
