@@ -1,5 +1,6 @@
 // Stand-in for TestStand's model support library (ManagedModelSupport): configuration sets come from a plain
-// file, ConfigurationSets.txt in the TestStand folder, one "name|GUID|has offline configuration" a line.
+// file, ConfigurationSets.txt in the TestStand folder, one "name|GUID|has offline configuration" a line, after
+// "<Default for Offline Processing>" unless the file names it.
 // Written from the utility's calls; not NI's code.
 using System.Collections.Generic;
 using System.IO;
@@ -16,8 +17,11 @@ namespace ManagedModelSupport
         internal static List<PropertyObject> ReadConfigurationSets()
         {
             string file = Path.Combine(EngineState.TestStandDir, "ConfigurationSets.txt");
-            string[] lines = File.Exists(file) ? File.ReadAllLines(file) : new[] { DefaultConfigurationSets };
-            return lines.Where(line => line.Trim().Length > 0).Select(line =>
+            List<string> lines = (File.Exists(file) ? File.ReadAllLines(file) : new string[0]).Where(line => line.Trim().Length > 0).ToList();
+            // Every profile takes the default set, so it is always there: first, unless the file names it itself.
+            if (!lines.Any(line => line.Split('|')[0].Trim() == DefaultConfigurationSets.Split('|')[0]))
+                lines.Insert(0, DefaultConfigurationSets);
+            return lines.Select(line =>
             {
                 string[] fields = line.Split('|');
                 PropertyObject configurationSet = new PropertyObject(PropertyValueTypes.PropValType_Container);
