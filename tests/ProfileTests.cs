@@ -142,6 +142,14 @@ namespace ResultProcessingToolData.Tests
                 moved.MoveToInbox(station.Profile);
                 Assert.True(station.Unprocessed("B.tsr") != null && !File.Exists(moved.InfoPath));
                 Assert.Empty(other.ProcessedFiles);
+
+                // A move that fails takes back the info file it copied.
+                UnprocessedFile reprocessed = station.Unprocessed("B.tsr");
+                string unrelated = Station.Write(Path.Combine(other.OutboxDirectory, "B.tsr"), "unrelated");
+                File.WriteAllText(reprocessed.InfoPath, "info");
+                Assert.ThrowsAny<IOException>(() => OfflineProcessingUtilities.DoThreeStepCopy(reprocessed.FilePath, reprocessed.InfoPath, unrelated, unrelated + ".tsrinfo"));
+                Assert.False(File.Exists(unrelated + ".tsrinfo"));
+                Assert.Equal("info", File.ReadAllText(reprocessed.InfoPath));
             }
         }
 

@@ -118,13 +118,6 @@ namespace ResultProcessingToolData.Tests
             Assert.Equal("info", File.ReadAllText(moved + ".tsrinfo"));
             Assert.True(File.Exists(moved) && !File.Exists(file) && !File.Exists(file + ".tsrinfo"));
             Assert.Throws<FileNotFoundException>(() => OfflineProcessingUtilities.DoThreeStepCopy(file, file + ".tsrinfo", moved + "2", moved + "2.tsrinfo"));
-
-            string unrelated = Station.Write(Path.Combine(Station.NewFolder(), "Raw.tsr"), "unrelated");
-            File.WriteAllText(file, "new");
-            File.WriteAllText(file + ".tsrinfo", "new info");
-            Assert.ThrowsAny<IOException>(() => OfflineProcessingUtilities.DoThreeStepCopy(file, file + ".tsrinfo", unrelated, unrelated + ".tsrinfo"));
-            Assert.False(File.Exists(unrelated + ".tsrinfo"));
-            Assert.Equal("new info", File.ReadAllText(file + ".tsrinfo"));
         }
 
         class RecordingHandler : ILogHandler
