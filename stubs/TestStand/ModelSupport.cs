@@ -12,14 +12,15 @@ namespace ManagedModelSupport
 {
     public static class NativeMethodsWrap
     {
-        const string DefaultConfigurationSets = "<Default for Offline Processing>|{5B1E7C52-3A8D-4E0F-9C61-2D7A4F8B0E13}|true";
+        const string DefaultConfigurationSetName = "<Default for Offline Processing>";
+        const string DefaultConfigurationSets = DefaultConfigurationSetName + "|{5B1E7C52-3A8D-4E0F-9C61-2D7A4F8B0E13}|true";
 
         internal static List<PropertyObject> ReadConfigurationSets()
         {
             string file = Path.Combine(EngineState.TestStandDir, "ConfigurationSets.txt");
             List<string> lines = (File.Exists(file) ? File.ReadAllLines(file) : new string[0]).Where(line => line.Trim().Length > 0).ToList();
             // Every profile takes the default set, so it is always there: first, unless the file names it itself.
-            if (!lines.Any(line => line.Split('|')[0].Trim() == DefaultConfigurationSets.Split('|')[0]))
+            if (!lines.Any(line => line.Split('|')[0].Trim() == DefaultConfigurationSetName))
                 lines.Insert(0, DefaultConfigurationSets);
             return lines.Select(line =>
             {
