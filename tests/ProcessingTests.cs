@@ -136,6 +136,7 @@ namespace ResultProcessingToolData.Tests
                 station.Profiles.MaximumConcurrency = 1;
                 station.Profile.InspectInbox();
                 Assert.Single(station.Profile.UnprocessedFiles.Where(file => file.ProcessingState == ProcessingState.Processing));
+                Assert.Equal(ProcessingState.Processing, station.Unprocessed("A.tsr").ProcessingState);
                 station.WaitForPlaybacks();
                 station.WaitForPlaybacks();
                 Assert.Empty(station.Profile.UnprocessedFiles);

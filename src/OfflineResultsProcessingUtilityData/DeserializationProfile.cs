@@ -387,7 +387,7 @@ namespace ResultProcessingToolData
                 // This will be a list of lists since some file types have the same
                 // generation time and we over-write the key if we don't always
                 // store a list of paths.
-                SortedDictionary<DateTime, List<string>> unprocessedFilesByCreationTime = new SortedDictionary<DateTime, List<string>>(new ReverseComparer<DateTime>());
+                SortedDictionary<DateTime, List<string>> unprocessedFilesByCreationTime = new SortedDictionary<DateTime, List<string>>();
 
                 // Now get all of the files that we are going to have to add and order them
                 // in terms of when they were created
