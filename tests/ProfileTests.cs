@@ -143,13 +143,16 @@ namespace ResultProcessingToolData.Tests
                 Assert.True(station.Unprocessed("B.tsr") != null && !File.Exists(moved.InfoPath));
                 Assert.Empty(other.ProcessedFiles);
 
-                // A move that fails takes back the info file it copied.
+                // A move that fails takes back the info file it copied, and only that.
                 UnprocessedFile reprocessed = station.Unprocessed("B.tsr");
                 string unrelated = Station.Write(Path.Combine(other.OutboxDirectory, "B.tsr"), "unrelated");
                 File.WriteAllText(reprocessed.InfoPath, "info");
                 Assert.ThrowsAny<IOException>(() => OfflineProcessingUtilities.DoThreeStepCopy(reprocessed.FilePath, reprocessed.InfoPath, unrelated, unrelated + ".tsrinfo"));
                 Assert.False(File.Exists(unrelated + ".tsrinfo"));
                 Assert.Equal("info", File.ReadAllText(reprocessed.InfoPath));
+                File.WriteAllText(unrelated + ".tsrinfo", "unrelated info");
+                Assert.ThrowsAny<IOException>(() => OfflineProcessingUtilities.DoThreeStepCopy(reprocessed.FilePath, reprocessed.InfoPath, unrelated, unrelated + ".tsrinfo"));
+                Assert.Equal("unrelated info", File.ReadAllText(unrelated + ".tsrinfo"));
             }
         }
 

@@ -214,13 +214,17 @@ namespace ResultProcessingToolData
             string destUnprocessedFilePath, string destInfoFilePath)
         {
             bool processedOrInfoFileExists = LongFile.Exists(infoFilePath);
+            bool infoFileCopied = false;
+            bool unprocessedFileMoved = false;
             try
             {
                 if (processedOrInfoFileExists)
                 {
                     LongFile.Copy(infoFilePath, destInfoFilePath);
+                    infoFileCopied = true;
                 }
                 LongFile.Move(unprocessedFilePath, destUnprocessedFilePath);
+                unprocessedFileMoved = true;
                 if (processedOrInfoFileExists)
                 {
                     LongFile.Delete(infoFilePath);
@@ -228,10 +232,14 @@ namespace ResultProcessingToolData
             }
             catch (Exception)
             {
-                if (processedOrInfoFileExists)
+                if (infoFileCopied)
                 {
                     try
                     {
+                        if (unprocessedFileMoved)
+                        {
+                            LongFile.Move(destUnprocessedFilePath, unprocessedFilePath);
+                        }
                         LongFile.Delete(destInfoFilePath);
                     }
                     catch { }
