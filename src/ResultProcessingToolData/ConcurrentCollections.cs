@@ -205,7 +205,10 @@ namespace ResultProcessingToolData
         /// <returns>True if the key is found, false if it is not present.</returns>
         public bool ContainsKey(TKey key)
         {
-            return mDictionary.ContainsKey(key);
+            lock (SyncRoot)
+            {
+                return mDictionary.ContainsKey(key);
+            }
         }
 
         /// <summary>
@@ -364,7 +367,7 @@ namespace ResultProcessingToolData
         /// <summary>
         /// Gets the number of key/value pairs contained in the ConcurrentOrderedDictionary.
         /// </summary>
-        public int Count { get { return mDictionary.Count; } }
+        public int Count { get { lock (SyncRoot) { return mDictionary.Count; } } }
 
         /// <summary>
         /// Gets the value associated with the specified index.
