@@ -39,6 +39,7 @@ namespace ResultProcessingToolData
         /// </summary>
         public void Dispose()
         {
+            InnerEnumerator.Dispose();
             Monitor.Exit(mSyncRoot);
         }
 
