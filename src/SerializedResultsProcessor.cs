@@ -984,7 +984,7 @@ namespace ResultProcessingToolData
                 newArguments.SetValNumber("SocketIndex", 1, socketIndex);
                 // Use the serialized model client if it exists, exit the execution when it ends.
                 newExecutionRecord.Execution = mEngine.NewExecution(
-                    mProcessModelClient != null ? (object)mProcessModelClient : (object)niResultSerializerFile,
+                    mProcessModelClient != null ? mProcessModelClient : niResultSerializerFile,
                       "Process Serialized Results",
                       niResultSerializerFile,
                       false,
@@ -1151,20 +1151,20 @@ namespace ResultProcessingToolData
                     break;
 
                 case ResultLogRecordTypes.ResultLogRecordType_End:
-                    threadRecord.UpdateUUTAndBatchLoopIndicesForFileSplit(objects[0], (PropertyObject)null);
-                    beginArguments = mEngine.NewPropertyObject(PropertyValueTypes.PropValType_Container, false, "", 0);
-                    beginArguments.SetPropertyObject("ModelPluginConfiguration", 513, modelPluginConfiguration);
-                    beginArguments.SetPropertyObject("ModelThreadType", 513, threadRecord.ModelThreadType);
-                    beginArguments.SetPropertyObject("ModelData", 513, objects[0]);
+                    threadRecord.UpdateUUTAndBatchLoopIndicesForFileSplit(objects[0], null);
+                    PropertyObject endArguments = mEngine.NewPropertyObject(PropertyValueTypes.PropValType_Container, false, "", 0);
+                    endArguments.SetPropertyObject("ModelPluginConfiguration", 513, modelPluginConfiguration);
+                    endArguments.SetPropertyObject("ModelThreadType", 513, threadRecord.ModelThreadType);
+                    endArguments.SetPropertyObject("ModelData", 513, objects[0]);
                     if (threadRecord.IsController)
                     {
-                        beginArguments.SetValInterface("WaitBeforeProcessing", 1,
+                        endArguments.SetValInterface("WaitBeforeProcessing", 1,
                             new WaitForOperations(mEngine, mTerminate, threadRecord.PendingChildSocketEndOperations).ToPropertyObject());
                     }
-                    Notification beginSocketCompletionNotification = QueueOperation(threadRecord.Thread, threadRecord.WorkQueue, recordType.ToString(), beginArguments);
+                    Notification endCompletionNotification = QueueOperation(threadRecord.Thread, threadRecord.WorkQueue, recordType.ToString(), endArguments);
                     if (threadRecord.IsTestSocket && threadRecord.ParentThreadRecord != null)
                     {
-                        threadRecord.ParentThreadRecord.PendingChildSocketEndOperations.Add(new PendingOperation(threadRecord, beginSocketCompletionNotification, tsrRecord.RecordNumber, recordType));
+                        threadRecord.ParentThreadRecord.PendingChildSocketEndOperations.Add(new PendingOperation(threadRecord, endCompletionNotification, tsrRecord.RecordNumber, recordType));
                     }
                     ReportProgress(DeserializationProgressType.End, null);
                     RequestThreadExit(threadRecord);
@@ -1228,11 +1228,11 @@ namespace ResultProcessingToolData
                     switch (recordType)
                     {
                         case ResultLogRecordTypes.ResultLogRecordType_PreBatch:
-                            ReportProgress(DeserializationProgressType.PreBatch, GetUUTSerialNumber((PropertyObject)objects[5]));
+                            ReportProgress(DeserializationProgressType.PreBatch, GetUUTSerialNumber(objects[5]));
                             break;
                         case ResultLogRecordTypes.ResultLogRecordType_PreUUT:
                             ReportProgress(DeserializationProgressType.PreUUT, 
-                                GetUUTSerialNumber((PropertyObject)objects[5]));
+                                GetUUTSerialNumber(objects[5]));
                             break;
                     }
                     break;
@@ -1258,7 +1258,7 @@ namespace ResultProcessingToolData
                     {
                         if (!mResultLog.OnTheFly)
                         {
-                            uutResults = (PropertyObject)objects[3];
+                            uutResults = objects[3];
                         }
                         else
                         {
@@ -1322,12 +1322,12 @@ namespace ResultProcessingToolData
                         if (recordType == ResultLogRecordTypes.ResultLogRecordType_PostBatch)
                         {
                             threadRecord.PendingPostBatchOperation = new PendingOperation(threadRecord, endUUTCompletionNotification, tsrRecord.RecordNumber, recordType);
-                            ReportProgress(DeserializationProgressType.PostBatch, GetUUTSerialNumber((PropertyObject)objects[1]));
+                            ReportProgress(DeserializationProgressType.PostBatch, GetUUTSerialNumber(objects[1]));
                         }
                     }
                     else
                     {
-                        ReportProgress(DeserializationProgressType.PostUUT, GetUUTSerialNumber((PropertyObject)objects[1]));
+                        ReportProgress(DeserializationProgressType.PostUUT, GetUUTSerialNumber(objects[1]));
                         if (threadRecord.IsTestSocket && threadRecord.ParentThreadRecord != null && threadRecord.ModelTypeString == "Batch")
                         {
                             threadRecord.ParentThreadRecord.PendingChildSocketPostUUTOperations.Add(new PendingOperation(threadRecord, endUUTCompletionNotification, tsrRecord.RecordNumber, recordType));
@@ -1336,10 +1336,10 @@ namespace ResultProcessingToolData
                     break;
 
                 case ResultLogRecordTypes.ResultLogRecordType_OnTheFlyResult:
-                    PropertyObject uut = ((PropertyObject[])objects)[0];
-                    PropertyObject callbackNames = ((PropertyObject[])objects)[1];
-                    PropertyObject parentIdNumbers = ((PropertyObject[])objects)[2];
-                    PropertyObject results = ((PropertyObject[])objects)[3];
+                    PropertyObject uut = objects[0];
+                    PropertyObject callbackNames = objects[1];
+                    PropertyObject parentIdNumbers = objects[2];
+                    PropertyObject results = objects[3];
                     int resultsCount = results.GetNumElements();
                     //  This is used to show progress while streaming with OTF data...
                     mTotalNumberOfOnTheFlyResults += resultsCount;
@@ -1364,7 +1364,7 @@ namespace ResultProcessingToolData
                         otfArguments.SetPropertyObject("StartDate", 513, threadRecord.ExecutionRecord.RootThreadRecord.StartDate);
                         otfArguments.SetPropertyObject("StartTime", 513, threadRecord.ExecutionRecord.RootThreadRecord.StartTime);
                         otfArguments.SetPropertyObject("UUT", 513, uut);
-                        Notification processOTFNotification = QueueOperation(threadRecord.Thread, threadRecord.WorkQueue, recordType.ToString(), otfArguments);
+                        QueueOperation(threadRecord.Thread, threadRecord.WorkQueue, recordType.ToString(), otfArguments);
                     }
                     ReportProgress(DeserializationProgressType.OTFResults, null);
                     break;
@@ -1383,7 +1383,7 @@ namespace ResultProcessingToolData
             int hours = (int)time.GetValNumber("Hours", 0) % 24;
             int minutes = (int)time.GetValNumber("Minutes", 0);
             int seconds = (int)time.GetValNumber("Seconds", 0);
-            double milliseconds = (double)time.GetValNumber("Milliseconds", 0);
+            double milliseconds = time.GetValNumber("Milliseconds", 0);
             DateTime localTime = new DateTime(year, month, monthDay, hours, minutes, seconds, DateTimeKind.Local).AddMilliseconds(milliseconds);
             return
               ((double)localTime.ToUniversalTime().Ticks - (double)EPOCH_1970_TICKS) / 1e7
@@ -1735,7 +1735,7 @@ namespace ResultProcessingToolData
                             {
                                 try
                                 {
-                                    eof = !mResultLog.ReadNextRecord(out resultLogRecordType, out threadId, out executionId, out objects);
+                                    eof = !mResultLog.ReadNextRecord(out resultLogRecordType, out executionId, out threadId, out objects);
                                 }
                                 catch (COMException ex)
                                 {
@@ -1758,7 +1758,7 @@ namespace ResultProcessingToolData
                             while (!eof && resultLogRecordType == ResultLogRecordTypes.ResultLogRecordType_Unknown);
                             if (!eof)
                             {
-                                newFileRecord = new TSRRecord(resultLogRecordType, objects, this, executionId, threadId, false);
+                                newFileRecord = new TSRRecord(resultLogRecordType, objects, this, threadId, executionId, false);
                                 if (DetermineThreadAndExecutionForTSRRecord(rootWorkQueue, resultSerializerModule, modelPluginConfiguration, newFileRecord))
                                 {
                                     if (mRecordsDeferredToNextRestartOpportunity.Count > 0)

@@ -640,7 +640,7 @@ namespace ResultProcessingToolData
 
         public string GetReport(bool invalidItemsOnly, string linePrefix)
         {
-            return string.Empty + "Showing: " + (invalidItemsOnly ? "Invalid Items Only" : "All Items") + "\n"
+            return "Showing: " + (invalidItemsOnly ? "Invalid Items Only" : "All Items") + "\n"
                 + mExecutionInfos.GetReport(invalidItemsOnly, linePrefix);
         }
         private ExecutionInfos mExecutionInfos = new ExecutionInfos();
@@ -704,7 +704,7 @@ namespace ResultProcessingToolData
             foreach (var recordInfo in recordInfosInOrder)
             {
                 report += recordInfo.GetReport(0, false, "", false);
-                report += " " + (recordInfo.ThreadInfo).GetReport(false, "", false);
+                report += " " + recordInfo.ThreadInfo.GetReport(false, "", false);
             }
             return report;
         }
