@@ -44,9 +44,9 @@ namespace ResultProcessingToolData
                 propertyObjectFile = engine.ReadPropertyObjectFile(sequenceFilePath, out isXMLSequenceFile);
                 return (propertyObjectFile.FileType == PropertyObjectFileTypes.FileType_SequenceFile);
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                errorMessage = Ex.Message;
+                errorMessage = ex.Message;
                 return false;
             }
             finally
@@ -139,7 +139,7 @@ namespace ResultProcessingToolData
                 {
                     try
                     {
-                        mEngine.ReleaseSequenceFileEx(CallbacksSequenceFile, 0);
+                        mEngine.ReleaseSequenceFileEx(CallbacksSequenceFile, (int)ReleaseSeqFileOptions.ReleaseSeqFile_NoOptions);
                         CallbacksSequenceFile = null;
                     }
                     catch (Exception ex)

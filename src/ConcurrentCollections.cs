@@ -28,9 +28,9 @@ namespace ResultProcessingToolData
         }
 
         /// <summary>
-        /// Initializes a new instance of Concurrent list using a pre-existing haystack.
+        /// Initializes a new instance of ConcurrentList class using a pre-existing collection.
         /// </summary>
-        /// <param name="other">A haystack of items to populate the new list with.</param>
+        /// <param name="other">A collection of items to populate the new list with.</param>
         public ConcurrentList(IEnumerable<T> other)
         {
             mInnerList = new List<T>(other);
@@ -42,7 +42,7 @@ namespace ResultProcessingToolData
         }
 
         /// <summary>
-        /// Inserts an element into the list at a specified index, o-indexed.
+        /// Inserts an element into the list at a specified index, zero-indexed.
         /// </summary>
         /// <param name="index">The index to insert the item at.</param>
         /// <param name="item">The item to insert into the list.</param>
@@ -55,7 +55,7 @@ namespace ResultProcessingToolData
         }
 
         /// <summary>
-        /// Removes the item at a specified, zero-indexed.
+        /// Removes the item at a specified index, zero-indexed.
         /// </summary>
         /// <param name="index">The index to remove the item at.</param>
         /// <returns>True if the item was removed, false otherwise.</returns>
@@ -271,9 +271,9 @@ namespace ResultProcessingToolData
                     mDictionary.Remove(key);
                     var mapIndex = mIndicesDictionary[key];
                     mIndicesDictionary.Remove(key);
-                    var list_index = mIndices.BinarySearch(mapIndex);
-                    mIndices.RemoveAt(list_index);
-                    mOrderedValues.RemoveAt(list_index);
+                    var listIndex = mIndices.BinarySearch(mapIndex);
+                    mIndices.RemoveAt(listIndex);
+                    mOrderedValues.RemoveAt(listIndex);
                 }
                 return success;
             }
@@ -298,7 +298,7 @@ namespace ResultProcessingToolData
         /// Attempts to get the index of the location of that a given key (and its value) are stored at.
         /// </summary>
         /// <param name="key">Key to search for.</param>
-        /// <param name="index">The o-indexed position of that key (and its value) in the container.
+        /// <param name="index">The zero-indexed position of that key (and its value) in the container.
         /// Value returned when searching for values by their index through this.ValueByIndex(index).</param>
         /// <returns>True if the key was found, false if the key does not exist.</returns>
         public bool TryGetIndex(TKey key, out int index)
@@ -316,7 +316,7 @@ namespace ResultProcessingToolData
         /// Attempts to get the value for a given index in the ConcurrentOrderedDictionary. The value at key is normally
         /// fetched using this[key].
         /// </summary>
-        /// <param name="index">The o-indexed position of the key (and its value) in the container.
+        /// <param name="index">The zero-indexed position of the key (and its value) in the container.
         /// </param>
         /// <param name="value">Value found at the key.</param>
         /// <returns>True if the value was found, false if the key does not exist.</returns>
@@ -353,8 +353,8 @@ namespace ResultProcessingToolData
                 {
                     mDictionary[key] = value;
                     var mapIndex = mIndicesDictionary[key];
-                    var list_index = mIndices.BinarySearch(mapIndex);
-                    mOrderedValues[list_index] = value;
+                    var listIndex = mIndices.BinarySearch(mapIndex);
+                    mOrderedValues[listIndex] = value;
                     return true;
                 }
                 else

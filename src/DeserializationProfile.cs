@@ -31,7 +31,7 @@ namespace ResultProcessingToolData
         private string mInboxDirectory = string.Empty;
         private string mOutboxDirectory = string.Empty;
         private CallbacksFile mCallbacksFile;
-        private ProfileCollection mDeserializationConfigurationCollection;
+        private ProfileCollection mProfileCollection;
         internal System.Windows.Forms.Form ParentForm
         {
             get { return ProfileCollection.ParentForm; }
@@ -306,10 +306,10 @@ namespace ResultProcessingToolData
 
         public ProfileCollection ProfileCollection
         {
-            get { return mDeserializationConfigurationCollection; }
+            get { return mProfileCollection; }
             set
             {
-                mDeserializationConfigurationCollection = value;
+                mProfileCollection = value;
             }
         }
         /// <summary>
@@ -346,8 +346,7 @@ namespace ResultProcessingToolData
             OutboxDirectory = outboxDirectory;
 
             mActive = false;
-            ConfigurationSet configSet = utils.GetConfigurationSetForName("<Default for Offline Processing>");
-            ResultProcessingConfigurationSet = configSet;
+            ResultProcessingConfigurationSet = utils.GetConfigurationSetForName(ProfileCollection.DEFAULT_FOR_OFFLINE_PROCESSING_NAME);
             CallbacksFile = new CallbacksFile(engine, String.Empty);
         }
 
@@ -796,8 +795,7 @@ namespace ResultProcessingToolData
             if( ShuttingDown)
                 return;
 
-            // We are not on the GUI thread relinquishing control of this bg thread in this case would be fine
-            // as we have already checked the type of operation pre and  post operation
+            // Progress arrives on the playback thread, so hand it on to the GUI thread
             if (ParentForm.InvokeRequired)
             {
                 ParentForm.BeginInvoke(new Action(() => UpdateDeserializationProgress(source, deserializationProgressType, displayText)));
@@ -940,18 +938,18 @@ namespace ResultProcessingToolData
             {
                 string guid = GetEscapedResultsFileID(unprocessedFile);
 
-                string destAssetGuid = "";
+                string destGuid = "";
                 try
                 {
-                    destAssetGuid = OfflineProcessingUtilities.GetRawResultsFileID(mEngine, destUnprocessedFilePath);
+                    destGuid = OfflineProcessingUtilities.GetRawResultsFileID(mEngine, destUnprocessedFilePath);
                 }
                 catch
                 {
                 }
-                if (!destAssetGuid.Equals(""))
+                if (!destGuid.Equals(""))
                 {
-                    destAssetGuid = EscapeResultsFileId(destAssetGuid);
-                    if (!guid.Equals(destAssetGuid))
+                    destGuid = EscapeResultsFileId(destGuid);
+                    if (!guid.Equals(destGuid))
                     {
                         fileNameWithoutExtension = fileNameWithoutExtension + "_" + guid;
                         destUnprocessedFilePath = LongPath.Combine(directory, fileNameWithoutExtension + OfflineProcessingConstants.RESULT_FILE_DOT_EXTENSION);
@@ -1147,8 +1145,7 @@ namespace ResultProcessingToolData
                         // See if there was an error during all of the processing
                         if (unprocessedFile.SerializedResultsProcessor.Exception != null)
                         {
-                            // If our objective is to scan directories for any phase transition this exception is
-                            // data type related as the most common validation (at this time)
+                            // A type conflict is shown as a type error, any other failure as an error
                             if (unprocessedFile.SerializedResultsProcessor.TypeConflict)
                                 unprocessedFile.ProcessingState = ProcessingState.TypeError;
                             else
@@ -1232,7 +1229,7 @@ namespace ResultProcessingToolData
                 null, //uutStarted
                 RTEOptions.RTEOption_Continue); // never show the run-time error dialog for post processing
 
-            FireOnChanged(); // We need to gan to the immediately potential moving to processing state for responsive animations - the complete state is updated later
+            FireOnChanged(); // Show the processing state at once for responsive animations - the complete state is updated later
             logger.Info("LOG_START_PROCESSING", Name, unprocessedFile.FilePath);
         }
         
@@ -1241,15 +1238,14 @@ namespace ResultProcessingToolData
         /// </summary>
         /// <param name="statesToStart">States that are allowed to change from changed to queued</param>
         /// <returns>Returns true if any changes were the results of calling this method</returns>
-        private bool StartFiles(Func<bool> CanStartNewOperation, params ProcessingState[] statesToStart)
+        private bool StartFiles(Func<bool> canStartNewOperation, params ProcessingState[] statesToStart)
         {
             bool changed = false;
             foreach (UnprocessedFile unprocessedFile in mUnprocessedFiles)
             {
                 // Check if the pre-condition is true to start a new operation
-                // Note that we have to do it this way because some operations we are choosing to candidate and some should be always
-                // spooled subject to other rules.
-                if (!CanStartNewOperation() )
+                // Note that the caller passes it in because forced and queued files are held to different limits.
+                if (!canStartNewOperation() )
                     break;
 
                 if(statesToStart.Any((ProcessingState state) => { return unprocessedFile.ProcessingState == state; }))
@@ -1327,17 +1323,14 @@ namespace ResultProcessingToolData
                 }
             });
 
-            // Start files that we got the user to manually request be start process, user request can circumvent 
-            // newly file detection policy with respect to other files since it is explicit
-            // But the forced staring files are always exempted from newly file detection and require
-            // newly file detection required still off to commence processing since it is an explicit overridden earLier user intiated request
+            // Start the files that the user asked to process at once. Such an explicit request is not held to the
+            // limit of files initializing, and it starts even while the profile is not active
             StartFiles(() => ProfileCollection.CanStartNewForcedProcessingOperation, ProcessingState.ForcingStart);
 
             if (mActive)
             {
-                // If we are choosing to exempt newly arrived file from being processed, we can only consider files below the
-                // transition wall as candiates to for operation submission, the rest remain in queued mode until the transition wall
-                // Is breached
+                // Files missing data start along with the queued files only when they are processed automatically,
+                // otherwise they stay in the inbox
                 if (!ProfileCollection.AutomaticallyProcessFilesMissingData)
                 {
                     StartFiles(() => ProfileCollection.CanStartNewProcessingOperation, ProcessingState.Queued);
@@ -1368,8 +1361,8 @@ namespace ResultProcessingToolData
                 // and the programmatic API can detect Dispose!
                 foreach (UnprocessedFile unprocessedFile in mUnprocessedFiles)
                 {
-                    // The UnprocessedFiles should have already dispose their serailized results processors, it is unecessary and we want to avoid these being deadlocked waiting for a message that will never come
-                    // So dispose releases the waits and marks the processors disposal, they will ignore the eventual messages or lack therefore
+                    // Disposing each file releases its serialized results processor, so that none of them stays
+                    // deadlocked waiting for a message that will never come
                     unprocessedFile.Dispose();
                 }
             }
@@ -1437,11 +1430,7 @@ namespace ResultProcessingToolData
         {
             AddUnprocessedFile(unprocessedFile);
 
-            // Process the file ahead of time (if no other file holds the user's lock, thus operations will serialize (one at a time).
-            // Note that currently a save for a file does not cancel an in-process deserialization, it will simply be 
-            // get skipped on as an already "spoolable" result to process (not render to a file).
-            // This would be easy to change by simply keeping track of this SerailzedResultsProcessor as a known one being processed that should not be regurgiated
-            // since it is already in process.
+            // A file that is already processing carries on; any other file is queued, or set to start at once when forced.
             if (unprocessedFile.ProcessingState != ProcessingState.Processing)
             {
                 if (forceStart)

@@ -11,7 +11,7 @@ namespace ResultProcessingToolData
 
         #endregion
 
-        #region Locial Constants
+        #region Logical Constants
 
         public static string INFO_EXTENSION = "tsrinfo";
         public static string INFO_DOT_EXTENSION = string.Concat(".", INFO_EXTENSION);

@@ -69,16 +69,16 @@ namespace ResultProcessingToolData
         /// <param name="paths">The characters to be copied.</param>
         public void CopyStringsToClipboard(IEnumerable<string> paths)
         {
-            var paths2 = new HashSet<string>();
-            foreach (var path2 in paths)
+            var uniquePaths = new HashSet<string>();
+            foreach (var path in paths)
             {
-                paths2.Add(path2);
+                uniquePaths.Add(path);
             }
 
             var sb = new StringBuilder();
-            foreach (var path2 in paths2)
+            foreach (var path in uniquePaths)
             {
-                sb.AppendLine(path2);
+                sb.AppendLine(path);
             }
 
             Clipboard.SetData(DataFormats.Text, sb.ToString());
@@ -514,11 +514,10 @@ namespace ResultProcessingToolData
         public static List<string> ToDotNetList(PropertyObject propertyObjectArray)
         {
             List<string> stringList = new List<string>();
-            int num = propertyObjectArray.GetNumElements();
-            for (int index = 0; index < num; ++index)
+            int numElements = propertyObjectArray.GetNumElements();
+            for (int index = 0; index < numElements; ++index)
             {
-                string streamDirectory = (string)propertyObjectArray.GetValStringByOffset(index, 0);
-                stringList.Add(streamDirectory);
+                stringList.Add(propertyObjectArray.GetValStringByOffset(index, 0));
             }
             return stringList;
         }

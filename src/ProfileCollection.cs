@@ -55,7 +55,7 @@ namespace ResultProcessingToolData
                     if (mNumberOfFilesInitializing > 0 || NumberOfActiveProcessingOperations > 0)
                         return false;
                 }
-                if (mNumberOfFilesInitializing >= MAXIMUM_NUMBER_OF_FILES_INITIALIZING)//too many files being Applied
+                if (mNumberOfFilesInitializing >= MAXIMUM_NUMBER_OF_FILES_INITIALIZING)//too many files being initialized
                     return false;
                 return NumberOfActiveProcessingOperations < MaximumConcurrency;//only start new processing operation if under max concurrency
             }
@@ -173,14 +173,14 @@ namespace ResultProcessingToolData
 
         public string GetFirstReportPath()
         {
-            int profilesChecked = 0;
+            int filesChecked = 0;
             foreach(DeserializationProfile profile in mProfiles)
             {
                 foreach (ProcessedFile processedFile in profile.ProcessedFiles)
                 {
                     if (processedFile.ReportLocations.Count > 0)
                         return processedFile.ReportLocations[0];
-                    if (profilesChecked++ >= 100)
+                    if (filesChecked++ >= 100)
                         return null;
                 }
             }
@@ -331,18 +331,18 @@ namespace ResultProcessingToolData
             logger.Debug("LOG_INSERT_NEW_PROFILE");
 
             string testStandPath = mEngine.GetTestStandPath(TestStandPaths.TestStandModelsDir);
-            string newModelsSearchFolder = LongPath.Combine(testStandPath, "Models", "UnprocessedResults");
-            string newModelsStoreFolder  = LongPath.Combine(testStandPath, "Models", "ProcessedResults");
+            string inboxDirectory = LongPath.Combine(testStandPath, "Models", "UnprocessedResults");
+            string outboxDirectory = LongPath.Combine(testStandPath, "Models", "ProcessedResults");
             if(name==null)
                 name = GetUniqueProfileName(utils.Translate("DEFAULT_PROFILE_NAME"));
             else
                 name = GetUniqueProfileName(name);
             if(guid==null)
                 guid = Guid.NewGuid().ToString();
-            DeserializationProfile configuration = new DeserializationProfile(mEngine, name, guid, newModelsSearchFolder, newModelsStoreFolder);
-            configuration.ProfileCollection = this;
-            Add(configuration);
-            return configuration;
+            DeserializationProfile profile = new DeserializationProfile(mEngine, name, guid, inboxDirectory, outboxDirectory);
+            profile.ProfileCollection = this;
+            Add(profile);
+            return profile;
         }
 
         public void RemoveProfile(DeserializationProfile profile, int timeout = -1)
