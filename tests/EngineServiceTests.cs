@@ -18,7 +18,6 @@ namespace ResultProcessingToolData.Tests
 
         static string OnlyReport(Station station, string name) => File.ReadAllText(station.Processed(name).ReportLocations.Single());
 
-        // Job 8
         [Fact]
         public void CallbacksFileIsLoadedWhileFilesWaitAndIsThePlaybacksClient()
         {
@@ -55,7 +54,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 9
         [Fact]
         public void ConfigurationSetsAreListedFoundEditedAndNeededForPlayback()
         {
@@ -95,7 +93,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 10
         [Fact]
         public void InspectorReportsExecutionsThreadsRecordsAndNestingErrors()
         {
@@ -116,7 +113,6 @@ namespace ResultProcessingToolData.Tests
             Assert.Contains("\t3: ResultLogRecordType_PreUUT, ContinueTesting = True, Unexpected nested PreUUT record., Unmatched\n", nestedReport);
         }
 
-        // Job 11
         [Fact]
         public void ResultsFileNamesCarryTheirPartsInBracketsAndStayUnique()
         {

@@ -15,7 +15,6 @@ namespace ResultProcessingToolData.Tests
 
         static string Cut(string file, string before) => file.Substring(0, file.LastIndexOf(before, StringComparison.Ordinal));
 
-        // Job 1
         [Fact]
         public void ActiveProfileProcessesInboxFileIntoOutboxWithItsReports()
         {
@@ -48,7 +47,6 @@ namespace ResultProcessingToolData.Tests
             Assert.Contains("A new report was generated:", console.ToString());
         }
 
-        // Job 2
         [Theory]
         [InlineData("cut", ProcessingState.ResultFileMissingData)]
         [InlineData("old version", ProcessingState.FileVersionError)]
@@ -135,7 +133,7 @@ namespace ResultProcessingToolData.Tests
                     station.Drop(name, Sequential("SN-1"));
                 station.Profiles.MaximumConcurrency = 1;
                 station.Profile.InspectInbox();
-                Assert.Single(station.Profile.UnprocessedFiles.Where(file => file.ProcessingState == ProcessingState.Processing));
+                Assert.Single(station.Profile.UnprocessedFiles, file => file.ProcessingState == ProcessingState.Processing);
                 Assert.Equal(ProcessingState.Processing, station.Unprocessed("A.tsr").ProcessingState);
                 station.WaitForPlaybacks();
                 station.WaitForPlaybacks();
@@ -161,7 +159,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 3
         [Fact]
         public void ProcessFileCopiesIntoTheInboxAndQueuesOrForcesItWhileInactive()
         {
@@ -182,7 +179,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 12
         [Fact]
         public void DeserializePlaysBackOneFileReportingProgress()
         {
@@ -264,7 +260,6 @@ namespace ResultProcessingToolData.Tests
             Assert.Contains("Status: Data Missing", File.ReadAllText(processor.ReportLocations.Single()));
         }
 
-        // Job 17
         [Fact]
         public void UtilityStartsByItselfAndProcessesItsDefaultInbox()
         {

@@ -11,7 +11,6 @@ namespace ResultProcessingToolData.Tests
 {
     public class ProfileTests
     {
-        // Job 4
         [Fact]
         public void OutboxListsProcessedFilesWithTheirReportsUntilTheyAreDeleted()
         {
@@ -34,7 +33,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 5
         [Fact]
         public void ProfilesGetUniqueNamesDefaultFoldersAndCanBeFoundAndRemoved()
         {
@@ -115,7 +113,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 6
         [Fact]
         public void FilesMovedByHandGoToTheOtherFolderAndItsList()
         {
@@ -181,7 +178,6 @@ namespace ResultProcessingToolData.Tests
             }
         }
 
-        // Job 7
         [Fact]
         public void ShutdownTerminatesPlaybacksAndReEnablingProcessesTheFilesAgain()
         {

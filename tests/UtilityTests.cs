@@ -13,7 +13,6 @@ namespace ResultProcessingToolData.Tests
     {
         readonly OfflineProcessingUtilities mUtilities = new OfflineProcessingUtilities(new EngineClass());
 
-        // Job 13
         [Fact]
         public void DeleteFilesAsksFirstDeletesReadOnlyFilesAndListsWhatFailed()
         {
@@ -126,7 +125,6 @@ namespace ResultProcessingToolData.Tests
             public void Log(LoggingLevel level, string message) => Lines.Add(level + " " + message);
         }
 
-        // Job 14
         [Fact]
         public void LoggerSendsTranslatedMessagesAtOrAboveItsLevelToHandlersAndTheConsole()
         {
@@ -165,7 +163,6 @@ namespace ResultProcessingToolData.Tests
             Assert.Equal(LoggingLevel.DisableLogging, Logger.LoggingLevelFromString("Loud"));
         }
 
-        // Job 15
         [Fact]
         public void ConcurrentCollectionsKeepOrderThroughInsertsAndRemovals()
         {
@@ -200,7 +197,6 @@ namespace ResultProcessingToolData.Tests
             Assert.True(dictionary.TryAdd("a", 1) && dictionary.Count == 1);
         }
 
-        // Job 16
         [Fact]
         public void WindowsChecksAnswerForThisMachine()
         {
