@@ -157,7 +157,7 @@ namespace ResultProcessingToolData
             }
             else
             {
-                msg = Translate("DELETE_SELECTED_FILES_CONFIRM_TOO_MANY_FILES", paths.Count());
+                msg = Translate("DELETE_SELECTED_FILES_CONFIRM_TOO_MANY_FILES", count);
             }
 
             var ret = ShowWarningMessageBox(msg, MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button1);
