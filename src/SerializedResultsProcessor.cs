@@ -606,6 +606,9 @@ namespace ResultProcessingToolData
             mPath = path;
             mModelPluginConfigurationName = modelPluginConfigurationName;
             mProcessModelClientPath = processModelClientPath;
+            mParentExecution = parentExecution;
+            if (parentExecution != null)
+                mParentExecutionTerminationMonitor = parentExecution.InitTerminationMonitor();
             lock (this)
             {
                 mPlaybackThread = new System.Threading.Thread(Playback);
@@ -620,9 +623,6 @@ namespace ResultProcessingToolData
                     disposeCount--;
                 }
             }
-            mParentExecution = parentExecution;
-            if (parentExecution != null)
-                mParentExecutionTerminationMonitor = parentExecution.InitTerminationMonitor();
             return mPlaybackThread;
         }
 
@@ -868,9 +868,12 @@ namespace ResultProcessingToolData
                 if (uiMsg.Event == UIMessageCodes.UIMsg_DisplayReport)
                 {
                     string path = (uiMsg.ActiveXData as NationalInstruments.TestStand.Interop.API.Report).Location;
-                    if (!mReportLocationsSet.Contains(path))
+                    lock (this)  // The playback thread copies the set under this lock.
                     {
-                        mReportLocationsSet.Add(path);
+                        if (!mReportLocationsSet.Contains(path))
+                        {
+                            mReportLocationsSet.Add(path);
+                        }
                     }
                 }
                 if (uiMsg.Event == UIMessageCodes.UIMsg_ProgressPercent)

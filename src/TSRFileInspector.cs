@@ -694,6 +694,7 @@ namespace ResultProcessingToolData
                     break;
                 }
             }
+            readLog.Close();
 
             tsrFileInfo.Validate();
 
