@@ -97,6 +97,13 @@ namespace ResultProcessingToolData
                         throw new ArgumentException(OfflineProcessingUtilities.Translate(mEngine, "ERR_INBOX_AND_OUTBOX_MUST_BE_DIFFERENT", value), "value");
 
                     mInboxDirectory = value; 
+                    // The old inbox's files are let go as a removed profile's are: their playbacks end and they stop counting
+                    foreach (UnprocessedFile unprocessedFile in mUnprocessedFiles)
+                    {
+                        if (unprocessedFile.SerializedResultsProcessor != null)
+                            unprocessedFile.SerializedResultsProcessor.Terminate();
+                        unprocessedFile.Dispose();
+                    }
                     mUnprocessedFiles.Clear();
                     
                     FireOnChanged();
@@ -124,15 +131,15 @@ namespace ResultProcessingToolData
                     catch (Exception)
                     {   // If we can't convert to long path for directory we continue with current
                     }   
+
+                    if (value.Equals(InboxDirectory, StringComparison.OrdinalIgnoreCase))
+                        throw new ArgumentException(OfflineProcessingUtilities.Translate(mEngine, "ERR_OUTBOX_AND_INBOX_MUST_BE_DIFFERENT", value), "value");
+
+                    mOutboxDirectory = value;
+                    mProcessedFiles.Clear();
+
+                    FireOnChanged();
                 }
-
-                if (value.Equals(InboxDirectory, StringComparison.OrdinalIgnoreCase))
-                    throw new ArgumentException(OfflineProcessingUtilities.Translate(mEngine, "ERR_OUTBOX_AND_INBOX_MUST_BE_DIFFERENT", value), "value");
-
-                mOutboxDirectory = value;
-                mProcessedFiles.Clear();
-
-                FireOnChanged();
             }
         }            
 
@@ -1095,7 +1102,7 @@ namespace ResultProcessingToolData
                 string outboxPath = mUnprocessedFiles[path].ProcessedPath;
                 if (!mProcessedFiles.ContainsKey(outboxPath))
                 {
-                    ProcessedFile pf = new ProcessedFile(mUnprocessedFiles[path]);
+                    ProcessedFile pf = new ProcessedFile(mUnprocessedFiles[path]) { Engine = mEngine };
                     foreach (string reportPath in pf.ReportLocations)
                     {
                         logger.Info("LOG_NEW_REPORT_GENERATED", reportPath);

@@ -56,7 +56,7 @@ namespace ResultProcessingToolData
             }
         }
         public int Index { get; private set; }
-        private Engine Engine { get; set; }
+        internal Engine Engine { private get; set; }
         public string FilePath { get; set; }
         public string InfoPath { get { return FilePath + OfflineProcessingConstants.INFO_DOT_EXTENSION; } }
         public string ErrorMessage { get; set; }
@@ -89,9 +89,11 @@ namespace ResultProcessingToolData
                 {
                     if (!mReportLocationsInitialized)
                     {
-                        mReportLocations = ReadPathsFromReportList(FilePath);
+                        List<string> reportPaths = ReadPathsFromReportList(FilePath);
+                        mReportLocations = reportPaths ?? new List<string>();
                         Thread.MemoryBarrier();
-                        mReportLocationsInitialized = true;
+                        // A file that could not be read is read again when next asked for
+                        mReportLocationsInitialized = reportPaths != null;
                     }
                 }
             }
@@ -109,7 +111,7 @@ namespace ResultProcessingToolData
             }
             catch
             {
-                return new List<string>();
+                return null;
 
             }
             finally

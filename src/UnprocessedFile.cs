@@ -167,6 +167,13 @@ namespace ResultProcessingToolData
             if (isDisposing)
             {
                 ProcessingState = ProcessingState.Closing;
+
+                // A file let go while it starts no longer counts as starting
+                if (IsInitializing)
+                {
+                    IsInitializing = false;
+                    ProfileCollection.DecrementNumberOfFilesInitializing();
+                }
             }
 
             if (SerializedResultsProcessor != null)

@@ -156,6 +156,17 @@ namespace ResultProcessingToolData.Tests
                 station.WaitForPlaybacks();
                 station.WaitForPlaybacks();
                 Assert.Equal(4, station.Profile.ProcessedFiles.Count);
+
+                // Files deleted from the inbox while they start free their places
+                foreach (string name in new[] { "E.tsr", "F.tsr" })
+                    station.Drop(name, Sequential("SN-1"));
+                station.Profile.InspectInbox();
+                foreach (string name in new[] { "E.tsr", "F.tsr" })
+                    File.Delete(station.Inbox(name));
+                station.Drop("G.tsr", Sequential("SN-1"));
+                station.Profile.InspectInbox();
+                Assert.Equal(ProcessingState.Processing, station.Unprocessed("G.tsr").ProcessingState);
+                station.WaitForPlaybacks();
             }
         }
 

@@ -72,6 +72,7 @@ namespace ResultProcessingToolData.Tests
                 Assert.Throws<ArgumentException>(() => other.Active = true);
                 Assert.False(other.Active);
                 Assert.Equal("Other", other.Name);
+                Assert.Equal(string.Empty, new DeserializationProfile(station.Engine, "No Outbox", "guid", Station.NewFolder(), null).OutboxDirectory);
             }
         }
 
@@ -160,6 +161,7 @@ namespace ResultProcessingToolData.Tests
             {
                 Station.Write(station.Outbox("Same.tsr"), Sequential("SN-0"));
                 station.Drop("Same.tsr", Sequential("SN-1"));
+                File.WriteAllText(station.Inbox("Same.tsr.tsrinfo"), "/reports/same.txt");
                 Station.Write(station.Outbox("Other.tsr"), Sequential("SN-0"));
                 station.Drop("Other.tsr", Sequential("SN-1").Replace("ID#:TestFile", "ID#:Second/Id"));
                 station.Profile.InspectInbox();
@@ -173,7 +175,7 @@ namespace ResultProcessingToolData.Tests
                 Assert.Equal(ProcessingState.ForcingMove, same.ProcessingState);
                 Assert.True(station.Profile.RetryMovingStuckFiles());
                 Assert.True(File.Exists(station.Outbox("Same_1.tsr")));
-                Assert.NotNull(station.Processed("Same_1.tsr"));
+                Assert.Equal(new[] { "/reports/same.txt" }, station.Processed("Same_1.tsr").ReportLocations);
                 Assert.Empty(station.Profile.UnprocessedFiles);
             }
         }
@@ -201,6 +203,18 @@ namespace ResultProcessingToolData.Tests
                 Assert.All(names, name => Assert.Equal(ProcessingState.Queued, station.Unprocessed(name).ProcessingState));
                 station.ProcessInbox();
                 Assert.All(names, name => Assert.NotNull(station.Processed(name)));
+
+                // A new inbox ends the playbacks of the old one's files and frees their places
+                foreach (string name in names)
+                    station.Drop(name, Sequential(Enumerable.Range(1, 100).Select(number => "SN-" + number).ToArray()));
+                station.Profile.InspectInbox();
+                processors = names.Select(name => station.Unprocessed(name).SerializedResultsProcessor).ToArray();
+                station.Profile.InboxDirectory = Station.NewFolder();
+                Assert.All(processors, processor => Assert.True(processor.WaitForCompletion(60)));
+                Assert.All(processors, processor => Assert.Equal(aborted, processor.Exception?.Message));
+                station.Drop("Next.tsr", Sequential("SN-1"));
+                station.ProcessInbox();
+                Assert.NotNull(station.Processed("Next.tsr"));
 
                 station.Profiles.Dispose();
                 Assert.Null(station.Profiles.Profiles);
