@@ -186,8 +186,9 @@ namespace ResultProcessingToolData.Tests
             using (Station station = new Station())
             {
                 string[] names = { "Long1.tsr", "Long2.tsr" };
+                string longContent = Sequential(Enumerable.Range(1, 100).Select(number => "SN-" + number).ToArray());
                 foreach (string name in names)
-                    station.Drop(name, Sequential(Enumerable.Range(1, 100).Select(number => "SN-" + number).ToArray()));
+                    station.Drop(name, longContent);
                 station.Profiles.MaximumConcurrency = 2;
                 station.Profile.InspectInbox();
                 SerializedResultsProcessor[] processors = names.Select(name => station.Unprocessed(name).SerializedResultsProcessor).ToArray();
@@ -206,7 +207,7 @@ namespace ResultProcessingToolData.Tests
 
                 // A new inbox ends the playbacks of the old one's files and frees their places
                 foreach (string name in names)
-                    station.Drop(name, Sequential(Enumerable.Range(1, 100).Select(number => "SN-" + number).ToArray()));
+                    station.Drop(name, longContent);
                 station.Profile.InspectInbox();
                 processors = names.Select(name => station.Unprocessed(name).SerializedResultsProcessor).ToArray();
                 station.Profile.InboxDirectory = Station.NewFolder();
